@@ -247,7 +247,7 @@ namespace LS4AddChannelName
 
             // Power (optional, default 1.0)
             if (parts.Length > 3 && double.TryParse(parts[3], out double power))
-                jammer.Power = Math.Clamp(power, 0.01, 1.0);
+                jammer.Power = Math.Min(Math.Max(power, 0.01), 1.0);
 
             // Sweep parameters (optional)
             if (parts.Length > 4 && parts[4].ToLower() == "sweep")

@@ -41,7 +41,7 @@ namespace LS4AddChannelName
             }
 
             ApplicationConfiguration.Initialize();
-            Application.Run(new LS4AddChannel());
+            Application.Run(new LS4AddChannel.LS4AddChannel());
             return 0;
         }
     }
