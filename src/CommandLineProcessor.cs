@@ -346,7 +346,7 @@ Examples:
             Console.WriteLine($"  {labsat.Description}");
 
             // Configure output
-            string outputFile = args.OutputFile ?? Path.Combine(
+            string outputFile = args.OutputFile ??= Path.Combine(
                 Path.GetDirectoryName(args.InputFile),
                 Path.GetFileNameWithoutExtension(args.InputFile) + "_Processed.ls4");
 

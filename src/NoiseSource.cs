@@ -173,7 +173,7 @@ namespace LS4AddChannelName
             workingBuffer_imag_cached = null;
         }
 
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
 

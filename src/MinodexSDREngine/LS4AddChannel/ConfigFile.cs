@@ -126,7 +126,7 @@ class ConfigFile
             if (line.Length > 0)
             {
                 string[] tmp = line.Split('=');
-                if (tmp.Length == 2)
+                if (tmp.Length == 2 && !tmp[0].StartsWith("BUF_SIZE"))
                 { 
                     if (tmp[0].Trim().ToUpper() == "CHN")
                     {
@@ -232,6 +232,8 @@ class ConfigFile
                                 so.WriteLine(line);
                         }
                     }
+                    else
+                        so.WriteLine(line);
                     continue;
                 }
             }
