@@ -350,17 +350,9 @@ Examples:
                 Path.GetDirectoryName(args.InputFile),
                 Path.GetFileNameWithoutExtension(args.InputFile) + "_Processed.ls4");
 
-            string outputDir = Path.GetDirectoryName(outputFile);
-            string outputName = Path.GetFileNameWithoutExtension(outputFile);
-
-            labsat.OutputPath = outputDir;
-            labsat.OutputName = outputName;
-
-            // Set noise channel parameters
-            labsat.AddNoiseChannelNumber = args.Channel;
-            labsat.AddNoiseCentreFrequency = (long)(args.CentreFrequencyMHz * 1e6);
-            labsat.AddNoiseBits = args.Bits;
-            labsat.AddNoiseDivisor = args.Divider;
+            Configure(labsat, args);
+            string outputDir = labsat.OutputPath;
+            string outputName = labsat.OutputName;
 
             Console.WriteLine($"\nNoise Channel Configuration:");
             Console.WriteLine($"  Channel: {(char)('A' + args.Channel)}");
@@ -374,26 +366,7 @@ Examples:
 
             foreach (var jammer in args.Jammers)
             {
-                var noise = new NoiseSource();
-                noise.NoiseCentreFrequency_Hz = (long)(jammer.FrequencyMHz * 1e6);
-                noise.Amplitude = jammer.Power;
-
-                if (jammer.Type == "narrow")
-                {
-                    noise.NoiseWidth_Hz = 0;
-                }
-                else
-                {
-                    noise.NoiseWidth_Hz = (long)(jammer.BandwidthMHz * 1e6);
-                    noise.WidebandIsModulatedData = (jammer.Type == "modulated");
-                }
-
-                if (jammer.IsSweep)
-                {
-                    noise.FrequencySweepRate_HzPerSec = jammer.SweepRateMHzPerSec * 1e6;
-                    noise.FrequencySweepRange_Hz = (long)(jammer.SweepRangeMHz * 1e6);
-                }
-
+                var noise = CreateNoiseSource(jammer);
                 noiseSources.Add(noise);
                 Console.WriteLine($"  {noise}");
             }
@@ -452,7 +425,50 @@ Examples:
             return 0;
         }
 
-        private static void WriteSummaryFile(string path, CommandLineArgs args, List<NoiseSource> jammers, TimeSpan elapsed)
+        /// <summary>
+        /// Points a loaded scenario at the output file and the noise channel that args describe.
+        /// </summary>
+        internal static void Configure(Labsat4 labsat, CommandLineArgs args)
+        {
+            labsat.OutputPath = Path.GetDirectoryName(args.OutputFile);
+            labsat.OutputName = Path.GetFileNameWithoutExtension(args.OutputFile);
+
+            // Set noise channel parameters
+            labsat.AddNoiseChannelNumber = args.Channel;
+            labsat.AddNoiseCentreFrequency = (long)(args.CentreFrequencyMHz * 1e6);
+            labsat.AddNoiseBits = args.Bits;
+            labsat.AddNoiseDivisor = args.Divider;
+        }
+
+        /// <summary>
+        /// Makes the noise source that a jammer definition describes.
+        /// </summary>
+        internal static NoiseSource CreateNoiseSource(JammerDefinition jammer)
+        {
+            var noise = new NoiseSource();
+            noise.NoiseCentreFrequency_Hz = (long)(jammer.FrequencyMHz * 1e6);
+            noise.Amplitude = jammer.Power;
+
+            if (jammer.Type == "narrow")
+            {
+                noise.NoiseWidth_Hz = 0;
+            }
+            else
+            {
+                noise.NoiseWidth_Hz = (long)(jammer.BandwidthMHz * 1e6);
+                noise.WidebandIsModulatedData = (jammer.Type == "modulated");
+            }
+
+            if (jammer.IsSweep)
+            {
+                noise.FrequencySweepRate_HzPerSec = jammer.SweepRateMHzPerSec * 1e6;
+                noise.FrequencySweepRange_Hz = (long)(jammer.SweepRangeMHz * 1e6);
+            }
+
+            return noise;
+        }
+
+        internal static void WriteSummaryFile(string path, CommandLineArgs args, List<NoiseSource> jammers, TimeSpan elapsed)
         {
             using (var writer = new StreamWriter(path))
             {

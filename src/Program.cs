@@ -41,7 +41,7 @@ namespace LS4AddChannelName
             }
 
             ApplicationConfiguration.Initialize();
-            Application.Run(new LS4AddChannel.LS4AddChannel());
+            Application.Run(new LS4AddChannel.LS4AddChannel(args.Length > 0 ? args[0] : null));
             return 0;
         }
     }
