@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace LS4AddChannelName.Tests
@@ -30,9 +31,9 @@ namespace LS4AddChannelName.Tests
             for (int block = 0; block < Scenario.Blocks; block++)
                 Assert.Equal(new ArraySegment<byte>(input, block * 2048, 2048), new ArraySegment<byte>(result, block * 6144, 2048));
 
-            // 1 MHz above the channel's centre at 10 MHz sampling: a tenth of a turn a sample
             var channelC = Scenario.Unpack(result, 2048, 4096, 8);
-            Assert.Equal(2 * Math.PI * 0.1, Scenario.MeanPhaseStep(channelC), 2);
+            double peak = Scenario.PeakHz(channelC.Select(p => (double)p.I).ToArray(), channelC.Select(p => (double)p.Q).ToArray(), 10e6);
+            Assert.Equal(1e6, peak, 5000.0);
 
             string summary = File.ReadAllText(output + "_summary.txt");
             Assert.Contains("Output File: " + output + ".ls4", summary);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Numerics;
+using MathNet.Numerics.IntegralTransforms;
 
 namespace LS4AddChannelName.Tests
 {
@@ -29,37 +32,35 @@ namespace LS4AddChannelName.Tests
             return path;
         }
 
-        /// <summary>I/Q pairs packed at 1, 2, 4 or 8 bits: each little-endian 64-bit word holds I then Q from its top bits down.</summary>
+        /// <summary>
+        /// I/Q pairs packed as the program packs them: the little-endian 64-bit words hold one
+        /// stream of bit fields, read from each word's top bit down, I then Q.
+        /// </summary>
         public static List<(int I, int Q)> Unpack(byte[] data, int offset, int length, int bits)
         {
-            var pairs = new List<(int, int)>();
-            for (int w = offset; w < offset + length; w += 8)
+            var values = new List<int>();
+            for (int start = 0; start + bits <= length * 8; start += bits)
             {
-                ulong word = BitConverter.ToUInt64(data, w);
-                for (int shift = 64 - bits; shift > 0; shift -= 2 * bits)
-                    pairs.Add((Signed(word >> shift, bits), Signed(word >> (shift - bits), bits)));
+                int value = 0;
+                for (int bit = start; bit < start + bits; bit++)
+                    value = value << 1 | (int)(BitConverter.ToUInt64(data, offset + bit / 64 * 8) >> (63 - bit % 64) & 1);
+                values.Add(value >= 1 << (bits - 1) ? value - (1 << bits) : value);
             }
-            return pairs;
+            return Enumerable.Range(0, values.Count / 2).Select(i => (values[2 * i], values[2 * i + 1])).ToList();
         }
 
-        public static int Signed(ulong value, int bits)
+        /// <summary>Power at each frequency, in Hz from the channel's centre.</summary>
+        public static (double Hz, double Power)[] Spectrum(double[] re, double[] im, double sampleRate)
         {
-            int x = (int)(value & ((1UL << bits) - 1));
-            return x >= 1 << (bits - 1) ? x - (1 << bits) : x;
+            var x = re.Select((r, i) => new Complex(r, im[i])).ToArray();
+            Fourier.Forward(x, FourierOptions.NoScaling);
+            int n = x.Length;
+            return x.Select((c, k) => ((k <= n / 2 ? k : k - n) * sampleRate / n, c.Magnitude * c.Magnitude)).ToArray();
         }
 
-        /// <summary>Mean phase step between successive samples, in radians: a tone's frequency over the sample rate times 2 pi.</summary>
-        public static double MeanPhaseStep(IList<(int I, int Q)> samples)
+        public static double PeakHz(double[] re, double[] im, double sampleRate)
         {
-            double re = 0, im = 0;
-            for (int n = 1; n < samples.Count; n++)
-            {
-                var (a, b) = samples[n];
-                var (c, d) = samples[n - 1];
-                re += a * c + b * d;
-                im += b * c - a * d;
-            }
-            return Math.Atan2(im, re);
+            return Spectrum(re, im, sampleRate).OrderByDescending(p => p.Power).First().Hz;
         }
     }
 }
