@@ -17,8 +17,8 @@ namespace LS4AddChannel
     {
         private static readonly string[] JammerTypes = { "narrow", "wide", "modulated" };
 
-        internal Labsat4 labsat;
-        internal string inputFile;
+        private Labsat4 labsat;
+        private string inputFile;
         internal BackgroundWorker worker;
         private Stopwatch stopwatch;
 
@@ -178,7 +178,7 @@ namespace LS4AddChannel
         /// <summary>
         /// Loads a scenario from its .LS4 or .ini path, as the command line does.
         /// </summary>
-        internal void LoadScenario(string path)
+        private void LoadScenario(string path)
         {
             path = Path.GetFullPath(path);
             string basePath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
@@ -213,7 +213,7 @@ namespace LS4AddChannel
 
         private void BrowseClicked(object sender, EventArgs e)
         {
-            using (var dialog = new SaveFileDialog { Filter = "LabSat 4 scenario (*.ls4)|*.ls4", FileName = outputBox.Text })
+            using (var dialog = new SaveFileDialog { Filter = "LabSat 4 scenario (*.ls4)|*.ls4;*.LS4", FileName = outputBox.Text })
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     outputBox.Text = dialog.FileName;
