@@ -14,8 +14,11 @@ namespace LS4AddChannelName.Tests
             var args = CommandLineProcessor.Parse(new[] { "-i", scenario + ".ini", "-j", "1576.42,narrow,0,1.0" });
 
             var console = new StringWriter();
+            var standardOutput = Console.Out;
             Console.SetOut(console);
-            Assert.Equal(0, CommandLineProcessor.Run(args));
+            int exitCode = CommandLineProcessor.Run(args);
+            Console.SetOut(standardOutput);
+            Assert.Equal(0, exitCode);
             Assert.Contains("  Narrowband signal centered at 1576.420 MHz at 0 dB", console.ToString());
 
             string output = scenario + "_Processed";
