@@ -69,6 +69,10 @@ namespace LS4AddChannelName
             if (effectiveChannelCount > 3)
                 effectiveChannelCount = 3;
 
+            // A channel past the existing ones is written as the next one, or over C when all three are used
+            if (noiseChannelNumber >= existingChannelCount)
+                noiseChannelNumber = effectiveChannelCount - 1;
+
             result.ChannelDataRatesMBps = new double[effectiveChannelCount];
 
             // Check for 60MHz+ high bandwidth mode

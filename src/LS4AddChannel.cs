@@ -281,8 +281,10 @@ namespace LS4AddChannel
             if (!result.OK)
                 return;
 
-            AssociatedFileCopier.CopyAssociatedFiles(inputFile, labsat.OutputPath, labsat.OutputName);
-            string summaryFile = Path.Combine(labsat.OutputPath, labsat.OutputName + "_summary.txt");
+            string outputPath = Path.GetDirectoryName(args.OutputFile);
+            string outputName = Path.GetFileNameWithoutExtension(args.OutputFile);
+            AssociatedFileCopier.CopyAssociatedFiles(args.InputFile, outputPath, outputName);
+            string summaryFile = Path.Combine(outputPath, outputName + "_summary.txt");
             CommandLineProcessor.WriteSummaryFile(summaryFile, args, jammers, stopwatch.Elapsed);
             statusLabel.Text += $"{Environment.NewLine}Output: {args.OutputFile}{Environment.NewLine}Summary: {summaryFile}";
         }

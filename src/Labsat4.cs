@@ -64,7 +64,7 @@ namespace LS4AddChannelName
                 if (fileConfig.channels == 3)
                 {
                     newChannel = false;
-                    channelCount = 3;
+                    channelCount = 2;
                 }
                 else
                     channelCount = fileConfig.channels;

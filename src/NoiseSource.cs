@@ -485,8 +485,9 @@ namespace LS4AddChannelName
                         sweepStep = FrequencySweepRate_HzPerSec * (samplesGenerated + i) / ChannelSampleRate_Hz;
                         int sweepOffset = (int)(sweepStep / FrequencySweepRange_Hz);
                         sweepStep -= sweepOffset * FrequencySweepRange_Hz;
-                        if (sweepStep < -FrequencySweepRange_Hz / 2L)
+                        if (sweepStep < 0)
                             sweepStep += FrequencySweepRange_Hz;
+                        sweepStep -= FrequencySweepRange_Hz / 2L;
                     }
 
                     double start = NoiseCentreFrequency_Hz + sweepStep - NoiseWidth_Hz / 2L;
@@ -522,7 +523,7 @@ namespace LS4AddChannelName
                     // inverse FFT using NWaves
                     cachedFft.Inverse(workingBuffer_real_cached, workingBuffer_imag_cached);
 
-                    for (int z = 0; z < len; z += 8)
+                    for (int z = 0; z < len - len % 8; z += 8)
                     {
                         real[z + i] = workingBuffer_real_cached[z];
                         imag[z + i] = workingBuffer_imag_cached[z];
@@ -580,8 +581,17 @@ namespace LS4AddChannelName
                         if (imag[z + i + 7] > maxFFTMag)
                             maxFFTMag = imag[z + i + 7];
                     }
+                    for (int z = len - len % 8; z < len; z++)
+                    {
+                        real[z + i] = workingBuffer_real_cached[z];
+                        imag[z + i] = workingBuffer_imag_cached[z];
+                        if (real[z + i] > maxFFTMag)
+                            maxFFTMag = real[z + i];
+                        if (imag[z + i] > maxFFTMag)
+                            maxFFTMag = imag[z + i];
+                    }
                 }
-                for (int z = 0; z < count; z += 8)
+                for (int z = 0; z < count - count % 8; z += 8)
                 {
                     real[z] /= maxFFTMag;
                     imag[z] /= maxFFTMag;
@@ -599,6 +609,11 @@ namespace LS4AddChannelName
                     imag[z + 6] /= maxFFTMag;
                     real[z + 7] /= maxFFTMag;
                     imag[z + 7] /= maxFFTMag;
+                }
+                for (int z = count - count % 8; z < count; z++)
+                {
+                    real[z] /= maxFFTMag;
+                    imag[z] /= maxFFTMag;
                 }
             }
         }
@@ -737,7 +752,7 @@ namespace LS4AddChannelName
         private double idealiasedQBSKAmplitude(double noisefreq, double freq)
         {
             double period = 1 / (double)(NoiseWidth_Hz);
-            return sinc(period * (freq - noisefreq) + sinc(period * (freq + noisefreq)));
+            return sinc(period * (freq - noisefreq)) + sinc(period * (freq + noisefreq));
         }
 
 

@@ -43,6 +43,18 @@ namespace LS4AddChannelName.Tests
             Assert.Contains("Narrowband signal centered at 1576.420 MHz at 0 dB", summary);
         }
 
+        [Fact]
+        public void AChannelPastTheThirdReplacesC()
+        {
+            string ini = Scenario.TwoChannelIni.Replace("CHN=2", "CHN=3").Replace("BUF_SIZE_C=0", "BUF_SIZE_C=1024");
+            string scenario = Scenario.Write(ini, Scenario.Blocks * 3072);
+
+            Assert.Equal(0, CommandLineProcessor.Run(CommandLineProcessor.Parse(new[] { "-i", scenario + ".ini", "-c", "3", "-j", "1575.42,narrow" })));
+            var config = new LS4AddChannel.ConfigFile(scenario + "_Processed");
+            Assert.Equal(3, config.channels);
+            Assert.Equal(4096, config.ChannelBlockSize[2]);
+        }
+
         [Theory]
         [InlineData("-j 1575.42,narrow", "Input file is required (--input)")]
         [InlineData("-i s.ini", "At least one jammer is required (--jammer)")]

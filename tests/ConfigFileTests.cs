@@ -32,6 +32,10 @@ namespace LS4AddChannelName.Tests
             Assert.Equal("Unable to load - Invalid configuration: channels=2, sampleRate=500000",
                 Refused(Scenario.Write(Scenario.TwoChannelIni.Replace("SMP=10000000", "SMP=500000"))));
 
+            string badValue = Scenario.Write(Scenario.TwoChannelIni.Replace("SMP=10000000", "SMP=ten"));
+            Assert.StartsWith("Unable to load - Invalid value in .ini file: ", Refused(badValue));
+            new FileStream(badValue + ".ini", FileMode.Open, FileAccess.Write, FileShare.None).Dispose();
+
             // One block of 256-byte buffers at 2 bits holds 512 samples
             string smallBlocks = Scenario.TwoChannelIni.Replace("BUF_SIZE_A=1024\nBUF_SIZE_B=1024", "BUF_SIZE_A=256\nBUF_SIZE_B=256");
             Assert.Equal("Unable to load - File too small: only 512 samples found (minimum 1024 required)",

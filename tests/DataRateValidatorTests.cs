@@ -25,6 +25,10 @@ namespace LS4AddChannelName.Tests
             var divided = DataRateValidator.ValidateConfiguration(2, 60000000, TwoBitChannels, Undivided, 2, 12, 2);
             Assert.True(divided.IsValid, divided.ErrorMessage);
             Assert.Equal(new[] { 30.0, 30.0, 90.0 }, divided.ChannelDataRatesMBps);
+
+            // Channel C asked of a one-channel file is written as B, and counted there
+            var added = DataRateValidator.ValidateConfiguration(1, 60000000, TwoBitChannels, Undivided, 2, 12, 1);
+            Assert.Contains("Channel B: 180.00 MB/s exceeds 150 MB/s per-channel limit", added.ErrorMessage);
         }
 
         [Fact]

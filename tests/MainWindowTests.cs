@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,6 +30,9 @@ namespace LS4AddChannelName.Tests
                 Assert.Equal("2.000 MHz wide noise centered at 1575.420 MHz at -3 dB", window.jammerList.Items[0].ToString());
 
                 window.runButton.PerformClick();
+                // Another scenario dropped while this one runs leaves its output where it was
+                var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Scenario.Write() + ".ini" }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { drop });
                 var deadline = DateTime.Now.AddSeconds(60);
                 while (!window.runButton.Enabled && DateTime.Now < deadline)
                     Application.DoEvents();

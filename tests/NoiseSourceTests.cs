@@ -66,6 +66,10 @@ namespace LS4AddChannelName.Tests
 
             Assert.Equal(-2e6, Scenario.PeakHz(re.Take(256).ToArray(), im.Take(256).ToArray(), SampleRate), 50000.0);
             Assert.Equal(-0.976e6, Scenario.PeakHz(re.Skip(10240).Take(256).ToArray(), im.Skip(10240).Take(256).ToArray(), SampleRate), 50000.0);
+
+            // Wideband noise sweeps alike, 1 MHz wide from 2 MHz below the centre, whatever the count asked for
+            var (wideRe, wideIm) = Samples(Jammer("1575.42,wide,1,1.0,sweep,1000,4"), 2052);
+            Assert.Equal(-2e6, Scenario.PeakHz(wideRe.Take(2048).ToArray(), wideIm.Take(2048).ToArray(), SampleRate), 500000.0);
         }
 
         [Fact]

@@ -296,56 +296,65 @@ class ConfigFile
         }
 
         string line;
-        while ((line = sr.ReadLine()) != null)
+        try
         {
-            string[] tmp = line.Split('=');
-            if (tmp.Length == 2)
+            while ((line = sr.ReadLine()) != null)
             {
-                if (tmp[0] == "SMP") { sampleRate = int.Parse(tmp[1]); }
-                if (tmp[0] == "BW_MAX") { MaxBandwidth = int.Parse(tmp[1]); }
-                if (tmp[0] == "QUAN_A") { ChannelBits[0] = int.Parse(tmp[1]); }
-                if (tmp[0] == "QUAN_B") { ChannelBits[1] = int.Parse(tmp[1]); }
-                if (tmp[0] == "QUAN_C") { ChannelBits[2] = int.Parse(tmp[1]); }
-                if (tmp[0] == "CHN") { channels = int.Parse(tmp[1]); }
-                if (tmp[0] == "CFA") { frequencies[0] = long.Parse(tmp[1]); }
-                if (tmp[0] == "CFB") { frequencies[1] = long.Parse(tmp[1]); }
-                if (tmp[0] == "CFC") { frequencies[2] = long.Parse(tmp[1]); }
-                if (tmp[0] == "CHN1") 
-                { 
-                    digi[0] = digiCodeToDataType(int.Parse(tmp[1]));
-                    if (digi[0] != digitalType.OFF) { digiUsed = true; }
-                }
-                if (tmp[0] == "CHN2")
+                string[] tmp = line.Split('=');
+                if (tmp.Length == 2)
                 {
-                    digi[1] = digiCodeToDataType(int.Parse(tmp[1]));
-                    if (digi[1] != digitalType.OFF) { digiUsed = true; }
-                }
-                if (tmp[0] == "CHN3")
-                {
-                    digi[2] = digiCodeToDataType(int.Parse(tmp[1]));
-                    if (digi[2] != digitalType.OFF) { digiUsed = true; }
-                }
-                if (tmp[0] == "CHN4")
-                {
-                    digi[3] = digiCodeToDataType(int.Parse(tmp[1]));
-                    if (digi[3] != digitalType.OFF) { digiUsed = true; }
-                }
-                if (tmp[0] == "BW_DIV_A") { ChannelDividers[0] = int.Parse(tmp[1]); }
-                if (tmp[0] == "BW_DIV_B") { ChannelDividers[1] = int.Parse(tmp[1]); }
-                if (tmp[0] == "BW_DIV_C") { ChannelDividers[2] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "SMP") { sampleRate = int.Parse(tmp[1]); }
+                    if (tmp[0] == "BW_MAX") { MaxBandwidth = int.Parse(tmp[1]); }
+                    if (tmp[0] == "QUAN_A") { ChannelBits[0] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "QUAN_B") { ChannelBits[1] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "QUAN_C") { ChannelBits[2] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "CHN") { channels = int.Parse(tmp[1]); }
+                    if (tmp[0] == "CFA") { frequencies[0] = long.Parse(tmp[1]); }
+                    if (tmp[0] == "CFB") { frequencies[1] = long.Parse(tmp[1]); }
+                    if (tmp[0] == "CFC") { frequencies[2] = long.Parse(tmp[1]); }
+                    if (tmp[0] == "CHN1") 
+                    { 
+                        digi[0] = digiCodeToDataType(int.Parse(tmp[1]));
+                        if (digi[0] != digitalType.OFF) { digiUsed = true; }
+                    }
+                    if (tmp[0] == "CHN2")
+                    {
+                        digi[1] = digiCodeToDataType(int.Parse(tmp[1]));
+                        if (digi[1] != digitalType.OFF) { digiUsed = true; }
+                    }
+                    if (tmp[0] == "CHN3")
+                    {
+                        digi[2] = digiCodeToDataType(int.Parse(tmp[1]));
+                        if (digi[2] != digitalType.OFF) { digiUsed = true; }
+                    }
+                    if (tmp[0] == "CHN4")
+                    {
+                        digi[3] = digiCodeToDataType(int.Parse(tmp[1]));
+                        if (digi[3] != digitalType.OFF) { digiUsed = true; }
+                    }
+                    if (tmp[0] == "BW_DIV_A") { ChannelDividers[0] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "BW_DIV_B") { ChannelDividers[1] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "BW_DIV_C") { ChannelDividers[2] = int.Parse(tmp[1]); }
 
-                if (tmp[0] == "BUF_SIZE_A") { ChannelBlockSize[0] = int.Parse(tmp[1]); }
-                if (tmp[0] == "BUF_SIZE_B") { ChannelBlockSize[1] = int.Parse(tmp[1]); }
-                if (tmp[0] == "BUF_SIZE_C") { ChannelBlockSize[2] = int.Parse(tmp[1]); }
-            }            
+                    if (tmp[0] == "BUF_SIZE_A") { ChannelBlockSize[0] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "BUF_SIZE_B") { ChannelBlockSize[1] = int.Parse(tmp[1]); }
+                    if (tmp[0] == "BUF_SIZE_C") { ChannelBlockSize[2] = int.Parse(tmp[1]); }
+                }            
+            }
         }
+        catch (Exception e) when (e is FormatException || e is OverflowException)
+        {
+            sr.Close();
+            Description = "Unable to load - Invalid value in " + configFileExtension + " file: " + e.Message;
+            return ParsedOK;
+        }
+        sr.Close();
         //Check to ensure we have valid data here
         if (channels > 3 || channels < 1 || sampleRate < 1000000) 
         {
             Description = $"Unable to load - Invalid configuration: channels={channels}, sampleRate={sampleRate}";
             return ParsedOK;
         }
-        sr.Close();
 
         //Calculate length of file in seconds/blocks
         long[] ChannelNSamples = new long[3];
@@ -370,7 +379,7 @@ class ConfigFile
         }
         long filesize = br.BaseStream.Length;
         br.Close();
-        ChannelBlockRepeats = filesize / ChannelBlockTotalSize;
+        ChannelBlockRepeats = ChannelBlockTotalSize > 0 ? filesize / ChannelBlockTotalSize : 0;
         samples = ChannelBlockRepeats * ChannelNSamples[0];
         
         // Enforce minimum of 1024 samples

@@ -127,7 +127,7 @@ namespace LS4AddChannelName
                     }
                 }
 
-                for (int i = 0; i < (int)SamplesPerBlock; i++)
+                for (int i = 0; NoiseSources.Count > 0 && i < (int)SamplesPerBlock; i++)
                 {
                     sampleValuesFullBlock_real[i] = sampleValuesFullBlock_real[i] / NoiseSources.Count;
                     sampleValuesFullBlock_imag[i] = sampleValuesFullBlock_imag[i] / NoiseSources.Count;
