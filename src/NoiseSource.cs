@@ -45,8 +45,8 @@ namespace LS4AddChannelName
          * this applies when there is a fixed noise center and width, and no sweep
          * so i need to store the previous spectrum
          */
-        double[] staticSprctrum_real;
-        double[] staticSprctrum_imag;
+        double[] staticSpectrum_real;
+        double[] staticSpectrum_imag;
 
         // cached FFT object and working buffers to avoid re-creation every FFTBlockSize samples
         private NWaves.Transforms.Fft cachedFft;
@@ -150,8 +150,8 @@ namespace LS4AddChannelName
             samplesGenerated = 0;
             accumulatedPhase = 0;
 
-            staticSprctrum_real = null;
-            staticSprctrum_imag = null;
+            staticSpectrum_real = null;
+            staticSpectrum_imag = null;
             CosineFilter = null;
 
             // initialize sin/cos lookup tables (shared across all instances)
@@ -164,8 +164,8 @@ namespace LS4AddChannelName
             accumulatedPhase = 0;
             CosineFilter = null;
 
-            staticSprctrum_real = null;
-            staticSprctrum_imag = null;
+            staticSpectrum_real = null;
+            staticSpectrum_imag = null;
             
             // reset cached FFT resources
             cachedFft = null;
@@ -395,10 +395,10 @@ namespace LS4AddChannelName
         {
             if (FrequencySweepRange_Hz == 0)
             {
-                if (staticSprctrum_real == null)
+                if (staticSpectrum_real == null)
                 {
-                    staticSprctrum_real = new double[FFTBlockSize];
-                    staticSprctrum_imag = new double[FFTBlockSize];
+                    staticSpectrum_real = new double[FFTBlockSize];
+                    staticSpectrum_imag = new double[FFTBlockSize];
 
                     /* generate spectrum once */
                     double start = NoiseCentreFrequency_Hz - NoiseWidth_Hz / 2L;
@@ -421,35 +421,35 @@ namespace LS4AddChannelName
                         if (frequency > start && frequency < end)
                         {
                             double angle = (((double)nextRandom()) / (uint.MaxValue)) * 2 * Math.PI;
-                            staticSprctrum_real[i] = 10000 * Amplitude * Math.Cos(angle);
-                            staticSprctrum_imag[i] = 10000 * Amplitude * Math.Sin(angle);
+                            staticSpectrum_real[i] = 10000 * Amplitude * Math.Cos(angle);
+                            staticSpectrum_imag[i] = 10000 * Amplitude * Math.Sin(angle);
                         }
                         else if (frequency == start || frequency == end)
                         {
                             double angle = (((double)nextRandom()) / (uint.MaxValue)) * 2 * Math.PI;
-                            staticSprctrum_real[i] = 1000 * Amplitude * Math.Cos(angle);
-                            staticSprctrum_imag[i] = 1000 * Amplitude * Math.Sin(angle);
+                            staticSpectrum_real[i] = 1000 * Amplitude * Math.Cos(angle);
+                            staticSpectrum_imag[i] = 1000 * Amplitude * Math.Sin(angle);
                         }
                         else
                         {
-                            staticSprctrum_real[i] = 0;
-                            staticSprctrum_imag[i] = 0;
+                            staticSpectrum_real[i] = 0;
+                            staticSpectrum_imag[i] = 0;
                         }
                     }
 
-                    Fourier.Inverse(staticSprctrum_real, staticSprctrum_imag, FourierOptions.NoScaling);
+                    Fourier.Inverse(staticSpectrum_real, staticSpectrum_imag, FourierOptions.NoScaling);
 
                     for (int i = 0; i < FFTBlockSize; i++)
                     {
-                        if (staticSprctrum_real[i] > maxFFTMag)
-                            maxFFTMag = staticSprctrum_real[i];
-                        if (staticSprctrum_imag[i] > maxFFTMag)
-                            maxFFTMag = staticSprctrum_imag[i];
+                        if (staticSpectrum_real[i] > maxFFTMag)
+                            maxFFTMag = staticSpectrum_real[i];
+                        if (staticSpectrum_imag[i] > maxFFTMag)
+                            maxFFTMag = staticSpectrum_imag[i];
                     }
                     for (int i = 0; i < FFTBlockSize; i++)
                     {
-                        staticSprctrum_real[i] = staticSprctrum_real[i] / maxFFTMag;
-                        staticSprctrum_imag[i] = staticSprctrum_imag[i] / maxFFTMag;
+                        staticSpectrum_real[i] = staticSpectrum_real[i] / maxFFTMag;
+                        staticSpectrum_imag[i] = staticSpectrum_imag[i] / maxFFTMag;
                     }
                 }
 
@@ -460,8 +460,8 @@ namespace LS4AddChannelName
                     if (count - i < FFTBlockSize)
                         len = count - i;
 
-                    Array.Copy(staticSprctrum_real, 0, real, i, len);
-                    Array.Copy(staticSprctrum_imag, 0, imag, i, len);
+                    Array.Copy(staticSpectrum_real, 0, real, i, len);
+                    Array.Copy(staticSpectrum_imag, 0, imag, i, len);
                 }
             }
             else
@@ -704,7 +704,7 @@ namespace LS4AddChannelName
                 for (int i = 0; i < numPoints; i++)
                 {
 
-                    double thisAmp = idealiasedQBSKAmplitude(centreFreq, start + i * deltaFreq);
+                    double thisAmp = idealisedQPSKAmplitude(centreFreq, start + i * deltaFreq);
                     spectrum[i] = (float)(this.Amplitude * thisAmp * thisAmp) * fiddleFactorNoise / (NoiseWidth_Hz / 1000000.0f);
                     if (spectrum[i] < 0)
                         spectrum[i] = 0;
@@ -749,7 +749,7 @@ namespace LS4AddChannelName
         }
 
         // approximation of the spectrum, not a full fft
-        private double idealiasedQBSKAmplitude(double noisefreq, double freq)
+        private double idealisedQPSKAmplitude(double noisefreq, double freq)
         {
             double period = 1 / (double)(NoiseWidth_Hz);
             return sinc(period * (freq - noisefreq)) + sinc(period * (freq + noisefreq));
