@@ -259,8 +259,8 @@ namespace LS4AddChannelName
 
         public void WideSignal(int count, ref double[] real, ref double[] imag)
         {
-            int numsymbols = (int)NoiseWidth_Hz;
-            double oversampling = (double)ChannelSampleRate_Hz / (double)(numsymbols / 1);
+            int symbolRate = (int)NoiseWidth_Hz;
+            double oversampling = (double)ChannelSampleRate_Hz / symbolRate;
             int numData = (int)(count / oversampling) + 2;
             double[] bitsQ = new double[numData];
             double[] bitsI = new double[numData];
@@ -271,7 +271,6 @@ namespace LS4AddChannelName
                 bitsQ[i] = Amplitude * 2 * (nextRandom(2) - 0.5) / Math.Sqrt(2);
             }
 
-            double timeIncrement = 1.0 / ChannelSampleRate_Hz;
             for (int i = 0; i < count; i++)
             {
                 int dataPoint = (int)(i / oversampling + .5);
@@ -340,8 +339,8 @@ namespace LS4AddChannelName
         public void WideSignal2(int count, ref double[] real, ref double[] imag)
         {
 
-            int numsymbols = (int)NoiseWidth_Hz;
-            double oversampling = (double)ChannelSampleRate_Hz / (double)(numsymbols / 1);
+            int symbolRate = (int)NoiseWidth_Hz;
+            double oversampling = (double)ChannelSampleRate_Hz / symbolRate;
             int numData = (int)(count / oversampling) + 2;
             double[] bitsQ = new double[numData];
             double[] bitsI = new double[numData];
@@ -358,7 +357,6 @@ namespace LS4AddChannelName
                 bitsI[i] = I * scale;
             }
 
-            double timeIncrement = 1.0 / ChannelSampleRate_Hz;
             for (int i = 0; i < count; i++)
             {
                 int dataPoint = (int)(i / oversampling + .5);
@@ -651,11 +649,10 @@ namespace LS4AddChannelName
             double deltaFreq = (end - start) / numPoints;
 
             float[] spectrum = new float[numPoints];
-            double centreFreq = noiseFreq;
 
             if(NoiseWidth_Hz == 0)
             {
-                int centerBin = (int)(((centreFreq - start) / deltaFreq) + 0.5);
+                int centerBin = (int)(((noiseFreq - start) / deltaFreq) + 0.5);
                 for(int i = 0; i < numPoints; i++)
                 {
                     if(i == centerBin)
@@ -670,8 +667,8 @@ namespace LS4AddChannelName
             }
             else if (WidebandIsModulatedData == false)
             {
-                int startBin = (int)(((centreFreq - start) - NoiseWidth_Hz / 2L) / deltaFreq);
-                int endBin = (int)(((centreFreq - start) + NoiseWidth_Hz / 2L) / deltaFreq);
+                int startBin = (int)(((noiseFreq - start) - NoiseWidth_Hz / 2L) / deltaFreq);
+                int endBin = (int)(((noiseFreq - start) + NoiseWidth_Hz / 2L) / deltaFreq);
                 for (int i = 0; i < numPoints; i++)
                 {
                     if (i >= startBin && i <= endBin)
@@ -704,7 +701,7 @@ namespace LS4AddChannelName
                 for (int i = 0; i < numPoints; i++)
                 {
 
-                    double thisAmp = idealisedQPSKAmplitude(centreFreq, start + i * deltaFreq);
+                    double thisAmp = idealisedQPSKAmplitude(noiseFreq, start + i * deltaFreq);
                     spectrum[i] = (float)(this.Amplitude * thisAmp * thisAmp) * fiddleFactorNoise / (NoiseWidth_Hz / 1000000.0f);
                     if (spectrum[i] < 0)
                         spectrum[i] = 0;
