@@ -78,7 +78,7 @@ namespace LS4AddChannelName
             sampleValuesFullBlock_new_real = new double[SamplesPerBlock];
             sampleValuesFullBlock_new_imag = new double[SamplesPerBlock];
 
-            int U64_BufferSize_For32Samples = (64 * BitsPerSample) / 64;
+            int U64_BufferSize_For32Samples = 32 * 2 * BitsPerSample / 64;
             U64BufferFor32Samples = new ulong[U64_BufferSize_For32Samples];
             U64BufferFor12BitSamples = new ulong[12];
 
@@ -178,8 +178,7 @@ namespace LS4AddChannelName
             {
                 temp = -quantMax - 1;
             }
-            int resultWithSign = temp & quantMask;
-            return resultWithSign;
+            return temp & quantMask;
         }
 
         protected ulong[] SamplesToBytes(ref double[] real, ref double[] imag, int startIndex)
@@ -187,7 +186,7 @@ namespace LS4AddChannelName
             if (BitsPerSample == 12)
                 return SamplesToBytes12Bit(ref real, ref imag, startIndex);
 
-            int U64_BufferSize_For32Samples = (64 * BitsPerSample) / 64;
+            int U64_BufferSize_For32Samples = 32 * 2 * BitsPerSample / 64;
             int samplesPerBuffer = (64 / (BitsPerSample * 2));              //Note that we need two BitsPerSamples per 64 as one is for I the other for the Q value
             for (int i = 0; i < U64_BufferSize_For32Samples; i++)
             {
@@ -196,13 +195,11 @@ namespace LS4AddChannelName
                 {
                     //Get the first of the two samples, these are the I values
                     int iValue = floatToBits(real[startIndex + i * samplesPerBuffer + j]);
-                    ulong tempAddition = (ulong)iValue << (64 - BitsPerSample - (j * BitsPerSample * 2));
-                    buffer |= tempAddition;
+                    buffer |= (ulong)iValue << (64 - BitsPerSample - (j * BitsPerSample * 2));
 
                     //Get the second of the two samples, these are the Q values
                     int qValue = floatToBits(imag[startIndex + i * samplesPerBuffer + j]);
-                    tempAddition = (ulong)qValue << (64 - BitsPerSample - (j * BitsPerSample * 2) - BitsPerSample);
-                    buffer |= tempAddition;
+                    buffer |= (ulong)qValue << (64 - BitsPerSample - (j * BitsPerSample * 2) - BitsPerSample);
                 }
                 U64BufferFor32Samples[i] = buffer;
             }
