@@ -48,7 +48,7 @@ namespace LS4AddChannelName
             processResults processResult = default;
             bool noiseOnly = false;
             bool newChannel = false;
-            int channelCount = AddNoiseChannelNumber;
+            int channelIndex = AddNoiseChannelNumber;
             int channelBits = AddNoiseBits;
             int channelDivisor = AddNoiseDivisor;
             long channelFrequency = AddNoiseCentreFrequency;
@@ -64,20 +64,20 @@ namespace LS4AddChannelName
                 if (fileConfig.channels == 3)
                 {
                     newChannel = false;
-                    channelCount = 2;
+                    channelIndex = 2;
                 }
                 else
-                    channelCount = fileConfig.channels;
+                    channelIndex = fileConfig.channels;
             }
             else
             {
-                if (channelCount >= fileConfig.channels)
-                    channelCount = fileConfig.channels - 1;
+                if (channelIndex >= fileConfig.channels)
+                    channelIndex = fileConfig.channels - 1;
             }
 
 
             if (!LS4AddChannel.ConfigFile.CopyWithChanges(inputFilenameFullPath, OutputFullName, newChannel,
-                channelCount, channelBits, channelDivisor, channelFrequency))
+                channelIndex, channelBits, channelDivisor, channelFrequency))
             {
                 processResult.OK = false;
                 processResult.result = "Error copying config file";
@@ -86,14 +86,14 @@ namespace LS4AddChannelName
             }
 
             //calculate the block size of the new channel
-            long channelBlockBytesPerSecond = fileConfig.ChannelBlockSize[0] * fileConfig.ChannelDividers[0] * 8 / (fileConfig.ChannelBits[0] * 2);
-            long oldBlockSize = fileConfig.ChannelBlockSize[channelCount];
+            long fullRateSamplesPerBlock = fileConfig.ChannelBlockSize[0] * fileConfig.ChannelDividers[0] * 8 / (fileConfig.ChannelBits[0] * 2);
+            long oldBlockSize = fileConfig.ChannelBlockSize[channelIndex];
 
-            fileConfig.ChannelBits[channelCount] = channelBits;
-            fileConfig.ChannelDividers[channelCount] = channelDivisor;
-            fileConfig.ChannelBlockSize[channelCount] = channelBlockBytesPerSecond * 2 * channelBits / (channelDivisor * 8);
-            fileConfig.frequencies[channelCount] = channelFrequency;
-            fileConfig.ChannelBlockTotalSize += fileConfig.ChannelBlockSize[channelCount];
+            fileConfig.ChannelBits[channelIndex] = channelBits;
+            fileConfig.ChannelDividers[channelIndex] = channelDivisor;
+            fileConfig.ChannelBlockSize[channelIndex] = fullRateSamplesPerBlock * 2 * channelBits / (channelDivisor * 8);
+            fileConfig.frequencies[channelIndex] = channelFrequency;
+            fileConfig.ChannelBlockTotalSize += fileConfig.ChannelBlockSize[channelIndex];
 
             //increase the channel count if a new one has been written
             if (newChannel)
@@ -113,16 +113,15 @@ namespace LS4AddChannelName
             }
 
             int channelNumber = 0;
-            long channelBlockSize = fileConfig.ChannelBlockSize[channelNumber];
 
 
             RFDataGen newData = new RFDataGen();
 
             newData.NoiseSources.AddRange(jammers);
-            newData.CentreFrequency = (int)fileConfig.frequencies[channelCount];
-            newData.BitsPerSample = fileConfig.ChannelBits[channelCount];
-            newData.SampleRate = fileConfig.sampleRate / fileConfig.ChannelDividers[channelCount];
-            newData.SamplesPerBlock = channelBlockBytesPerSecond / channelDivisor;
+            newData.CentreFrequency = (int)fileConfig.frequencies[channelIndex];
+            newData.BitsPerSample = fileConfig.ChannelBits[channelIndex];
+            newData.SampleRate = fileConfig.sampleRate / fileConfig.ChannelDividers[channelIndex];
+            newData.SamplesPerBlock = fullRateSamplesPerBlock / channelDivisor;
 
             if ((newData.SamplesPerBlock % 32) != 0)
             {
@@ -135,9 +134,9 @@ namespace LS4AddChannelName
             FileStream streamOut = null;
             try
             {
-                streamIn = new FileStream(inputFilenameFullPath + ".LS4", FileMode.Open, FileAccess.Read, FileShare.Read,
+                streamIn = new FileStream(inputFilenameFullPath + LS4AddChannel.ConfigFile.dataFileExtension, FileMode.Open, FileAccess.Read, FileShare.Read,
                         4 * 1024 * 1024, FileOptions.SequentialScan);
-                streamOut = new FileStream(OutputFullName + ".LS4", FileMode.Create, FileAccess.Write, FileShare.None,
+                streamOut = new FileStream(OutputFullName + LS4AddChannel.ConfigFile.dataFileExtension, FileMode.Create, FileAccess.Write, FileShare.None,
                         4 * 1024 * 1024, FileOptions.SequentialScan);
 
                 int blockRepeatCount = 0;
@@ -162,7 +161,7 @@ namespace LS4AddChannelName
                 {
                     int sizeToRead = (int)fileConfig.ChannelBlockSize[channelNumber];
 
-                    if (channelNumber != channelCount)
+                    if (channelNumber != channelIndex)
                     {
                         //read the original data and simply copy it
                         streamIn.Read(blockOriginal, 0, sizeToRead);
@@ -172,7 +171,7 @@ namespace LS4AddChannelName
                     {
                         //first seek past the original data block of the replaced channel
                         if (!noiseOnly)
-                            streamIn.Seek((int)oldBlockSize, SeekOrigin.Current);
+                            streamIn.Seek(oldBlockSize, SeekOrigin.Current);
 
 
                         //otherwise, create a new block with noise in it
@@ -238,7 +237,7 @@ namespace LS4AddChannelName
                 return;
             }
 
-            ((BackgroundWorker)sender).ReportProgress(100);
+            worker.ReportProgress(100);
 
             if (!noiseOnly)
             {
