@@ -119,7 +119,7 @@ class ConfigFile
 
         string line;
         int newchanCount = 0;
-        long newpacketSizeA = cfSource.ChannelBlockSize[0] * 8 * cfSource.ChannelDividers[0] / (cfSource.ChannelBits[0] * 2) * 2 * ChangedQuant / (ChangedDivider * 8);
+        long newPacketSize = cfSource.ChannelBlockSize[0] * 8 * cfSource.ChannelDividers[0] / (cfSource.ChannelBits[0] * 2) * 2 * ChangedQuant / (ChangedDivider * 8);
             
         while ((line = si.ReadLine()) != null)
         {
@@ -240,17 +240,17 @@ class ConfigFile
             if (line.StartsWith("BUF_SIZE_A"))
             {
                 if (ChangedChannel == 0)
-                    line = string.Format("BUF_SIZE_A={0}", newpacketSizeA.ToString());
+                    line = string.Format("BUF_SIZE_A={0}", newPacketSize.ToString());
             }
             if (line.StartsWith("BUF_SIZE_B"))
             {
                 if (ChangedChannel == 1)
-                    line = string.Format("BUF_SIZE_B={0}", newpacketSizeA.ToString());
+                    line = string.Format("BUF_SIZE_B={0}", newPacketSize.ToString());
             }
             if (line.StartsWith("BUF_SIZE_C"))
             {
                 if (ChangedChannel == 2)
-                    line = string.Format("BUF_SIZE_C={0}", newpacketSizeA.ToString());
+                    line = string.Format("BUF_SIZE_C={0}", newPacketSize.ToString());
             }
 
             so.WriteLine(line);
